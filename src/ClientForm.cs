@@ -17,7 +17,7 @@ public class ClientForm : Form
 {
     const string AddonVersion = "0.2.18";
     const string ClientVersion = "1.0.5";
-    const string LicenseServerUrl = "http://203.0.113.10:8787";
+    static readonly string LicenseServerUrl = Environment.GetEnvironmentVariable("RECRUITMATE_SERVER") ?? "http://203.0.113.10:8787";
     const int HeartbeatIntervalMs = 15000;
     const int MaxTransientHeartbeatFailures = 3;
     readonly JavaScriptSerializer js = new JavaScriptSerializer();
@@ -249,7 +249,7 @@ public class ClientForm : Form
     Dictionary<string,object> VerifyLicense(string cdkey)
     {
         string mid=MachineId();
-        var data=Post("/api/license/verify",new Dictionary<string,object>{{"cdkey",cdkey},{"machineId",mid},{"machineName",Environment.MachineName},{"sessionId",currentSessionId},{"version","0.2.17"}});
+        var data=Post("/api/license/verify",new Dictionary<string,object>{{"cdkey",cdkey},{"machineId",mid},{"machineName",Environment.MachineName},{"sessionId",currentSessionId},{"version",AddonVersion}});
         currentCdkey=cdkey;currentMachineId=mid;
         return data;
     }
@@ -835,7 +835,7 @@ public class ClientForm : Form
         if(!data.ContainsKey("pluginSha256") || !data.ContainsKey("pluginSignature") || !data.ContainsKey("pluginAlphabet"))
             throw new Exception("服务端没有发布插件热更包。");
         string minClient=data.ContainsKey("minClientVersion") ? Convert.ToString(data["minClientVersion"]) : "";
-        if(!String.IsNullOrEmpty(minClient) && CompareVersion("1.0.1",minClient)<0)
+        if(!String.IsNullOrEmpty(minClient) && CompareVersion(ClientVersion,minClient)<0)
             throw new Exception("客户端版本过低，请下载新版客户端。");
         string url=data.ContainsKey("pluginUrl") ? Convert.ToString(data["pluginUrl"]) : "/api/update/plugin";
         SetStatus("正在从服务器下载插件热更包。",false);
