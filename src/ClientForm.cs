@@ -475,7 +475,7 @@ public class ClientForm : Form
             SetStatus("正在下载新版客户端。",false);
             byte[] newExe=DownloadBytes(clientUrl,60000);
             string clientHash=data.ContainsKey("clientSha256") ? Convert.ToString(data["clientSha256"]) : "";
-            if(!String.IsNullOrEmpty(clientHash) && !String.Equals(Sha256Hex(newExe),clientHash,StringComparison.OrdinalIgnoreCase))
+            if(!String.Equals(Sha256Hex(newExe),clientHash,StringComparison.OrdinalIgnoreCase))
                 throw new Exception("新版客户端 hash 校验失败，已停止更新。");
             string newDir=Path.Combine(configDir,"updates");
             Directory.CreateDirectory(newDir);
@@ -1070,7 +1070,7 @@ public class ClientForm : Form
     }
     void WriteHeartbeat(bool running)
     {
-        if(String.IsNullOrEmpty(currentAddonDir)) return;
+        if(String.IsNullOrEmpty(currentAddonDir) || !Directory.Exists(currentAddonDir)) return;
         string file=Path.Combine(currentAddonDir,"AuthState.lua");
         File.WriteAllText(file,AuthLua(currentCdkey,currentMachineId,currentExpiresAt,currentSessionExpiresAt,running),new UTF8Encoding(false));
         WriteClientLog("写入授权状态："+file);

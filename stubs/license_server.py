@@ -26,6 +26,8 @@ def zip_folder(folder):
 
 def make_handler(args):
     check, plugin_text, client_bytes = {}, "", b""
+    if args.min_client_version:
+        check["minClientVersion"] = args.min_client_version
     if args.client:
         client_bytes = open(args.client, "rb").read()
         check.update(clientVersion=args.client_version, clientSha256=hashlib.sha256(client_bytes).hexdigest())
@@ -83,6 +85,7 @@ def main():
     parser.add_argument("--addon", help="addon folder served, zipped, as the plugin package")
     parser.add_argument("--client", help="client file served as the client update")
     parser.add_argument("--client-version", default="0.0.0", help="version announced for --client")
+    parser.add_argument("--min-client-version", help="oldest client version announced for the plugin package")
     args = parser.parse_args()
     server = HTTPServer(("127.0.0.1", args.port), make_handler(args))
     print("listening on http://127.0.0.1:%d" % server.server_port, flush=True)

@@ -8,6 +8,7 @@ using System.Net;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Runtime.ExceptionServices;
+using System.Text;
 using System.Threading;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
@@ -37,7 +38,7 @@ public class StandInServer : IDisposable
     public void Start(int port, [CallerFilePath] string source = "")
     {
         string stub = Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(source)), "stubs", "license_server.py");
-        var psi = new ProcessStartInfo("python3", "\"" + stub + "\" --port " + port + " --telemetry \"" + TelemetryFile + "\" --addon \"" + Path.Combine(Root, "addon") + "\" --client \"" + Path.Combine(Root, "client.exe") + "\" --client-version 1.0.0")
+        var psi = new ProcessStartInfo("python3", "\"" + stub + "\" --port " + port + " --telemetry \"" + TelemetryFile + "\" --addon \"" + Path.Combine(Root, "addon") + "\" --client \"" + Path.Combine(Root, "client.exe") + "\" --client-version 1.0.0 --min-client-version 1.0.5")
         {
             UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
         };
@@ -134,12 +135,38 @@ public class ClientFormTests : IClassFixture<StandInServer>
     }
 
     [Fact]
-    public void Client_update_check_keeps_running_when_the_server_version_is_not_newer()
+    public void Client_update_check_keeps_running_when_the_server_version_is_not_newer_or_the_new_client_has_no_hash()
     {
         var form = new ClientForm();
         Assert.False((bool)Call(form, "CheckClientUpdateAndRestart"));
         Assert.False((bool)Field("allowClose").GetValue(form));
         Assert.Equal("等待登录", Status(form));
+        server.Stop();
+        var listener = new HttpListener();
+        listener.Prefixes.Add("http://127.0.0.1:" + server.Port + "/");
+        listener.Start();
+        new Thread(() =>
+        {
+            try
+            {
+                while (true)
+                {
+                    var context = listener.GetContext();
+                    byte[] body = Encoding.UTF8.GetBytes(context.Request.Url.AbsolutePath == "/api/update/check" ? "{\"clientVersion\":\"9.0.0\"}" : "client");
+                    context.Response.ContentLength64 = body.Length;
+                    context.Response.OutputStream.Write(body, 0, body.Length);
+                    context.Response.Close();
+                }
+            }
+            catch (Exception) { }
+        }) { IsBackground = true }.Start();
+        var answer = new System.Windows.Forms.Timer { Interval = 200 };
+        answer.Tick += (s, e) => { foreach (Form open in Application.OpenForms.Cast<Form>().Where(f => !(f is ClientForm)).ToList()) open.DialogResult = DialogResult.OK; };
+        answer.Start();
+        try { Call(form, "CheckClientUpdateAndRestart"); }
+        finally { answer.Stop(); listener.Stop(); server.Start(server.Port); }
+        Assert.Contains("hash", Status(form));
+        Assert.False(Directory.Exists(Path.Combine((string)Field("configDir").GetValue(form), "updates")));
     }
 
     [Fact]
@@ -240,6 +267,11 @@ public class ClientFormTests : IClassFixture<StandInServer>
         Assert.Contains("valid = false", AuthState(addon));
         for (int i = 0; i < 50 && !server.Requests.ToArray().Any(r => r.Contains("POST /api/license/logout")); i++) Thread.Sleep(100);
         Assert.Contains(server.Requests.ToArray(), r => r.Contains("POST /api/license/logout"));
+        var notInstalled = Granted(AddonDir());
+        notInstalled.Show();
+        Field("allowClose").SetValue(notInstalled, true);
+        notInstalled.Close();
+        Assert.True(notInstalled.IsDisposed);
     }
 
     [Fact]
