@@ -207,7 +207,7 @@ public class ClientForm : Form
                     SetPathStatus("");
                 }
                 SaveClientConfig();
-                RefreshInfoPanelV2();
+                RefreshInfoPanel();
                 SetStatus("授权校验成功，请先点击“选择目录”确认插件安装位置。", false);
                 RefreshTrayText();
                 ShowPanel();
@@ -324,10 +324,6 @@ public class ClientForm : Form
         catch{}
     }
     void RefreshInfoPanel()
-    {
-        RefreshInfoPanelV2();
-    }
-    void RefreshInfoPanelV2()
     {
         string exp=currentExpiresAt==0?"永久":Fmt(currentExpiresAt);
         infoLabel.Text="授权校验成功。\r\n\r\n操作顺序：\r\n1. 点击“选择目录”，选择魔兽世界目录或 RecruitMate 插件目录。\r\n2. 确认下方显示的插件目录正确。\r\n3. 点击“启动插件”，客户端会下载更新并安装到该目录。\r\n4. 进入游戏后执行 /reload，并保持客户端在任务栏运行。\r\n\r\nCDKEY："+currentCdkey+"    到期："+exp+"    会话："+Fmt(currentSessionExpiresAt);
