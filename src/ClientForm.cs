@@ -325,8 +325,8 @@ public class ClientForm : Form
     }
     void RefreshInfoPanel()
     {
-        string exp=currentExpiresAt==0?"永久":Fmt(currentExpiresAt);
-        infoLabel.Text="授权校验成功。\r\n\r\n操作顺序：\r\n1. 点击“选择目录”，选择魔兽世界目录或 RecruitMate 插件目录。\r\n2. 确认下方显示的插件目录正确。\r\n3. 点击“启动插件”，客户端会下载更新并安装到该目录。\r\n4. 进入游戏后执行 /reload，并保持客户端在任务栏运行。\r\n\r\nCDKEY："+currentCdkey+"    到期："+exp+"    会话："+Fmt(currentSessionExpiresAt);
+        string exp=currentExpiresAt==0?"永久":FormatTime(currentExpiresAt);
+        infoLabel.Text="授权校验成功。\r\n\r\n操作顺序：\r\n1. 点击“选择目录”，选择魔兽世界目录或 RecruitMate 插件目录。\r\n2. 确认下方显示的插件目录正确。\r\n3. 点击“启动插件”，客户端会下载更新并安装到该目录。\r\n4. 进入游戏后执行 /reload，并保持客户端在任务栏运行。\r\n\r\nCDKEY："+currentCdkey+"    到期："+exp+"    会话："+FormatTime(currentSessionExpiresAt);
     }
     void SelectAddonDirectory()
     {
@@ -1088,7 +1088,7 @@ public class ClientForm : Form
     void HideToTray(){Hide();ShowInTaskbar=false;ShowBalloon("客户端已在任务栏运行。");}
     void RefreshTrayText()
     {
-        string text=heartbeatOffline ? "连接中断，自动重连中" : (currentSessionExpiresAt>0?"会话到期："+Fmt(currentSessionExpiresAt):"未授权");
+        string text=heartbeatOffline ? "连接中断，自动重连中" : (currentSessionExpiresAt>0?"会话到期："+FormatTime(currentSessionExpiresAt):"未授权");
         trayInfo.Text=text;
         tray.Text=text.Length>63?text.Substring(0,63):text;
     }
@@ -1124,10 +1124,10 @@ public class ClientForm : Form
         {
             throw new Exception("请先登录 CDKEY。");
         }
-        return "RecruitMateAuth = {\r\n    valid = true,\r\n    updaterRunning = "+(updaterRunning?"true":"false")+",\r\n    serverTime = "+currentServerTime+",\r\n    heartbeatSeq = "+currentHeartbeatSeq+",\r\n    heartbeatExpiresAt = "+currentHeartbeatExpiresAt+",\r\n    cdkey = \""+Q(key)+"\",\r\n    machineId = \""+Q(mid)+"\",\r\n    sessionId = \""+Q(currentSessionId)+"\",\r\n    expiresAt = "+exp+",\r\n    sessionExpiresAt = "+sessionExp+",\r\n    authSignature = \""+Q(currentAuthSignature)+"\",\r\n    message = \"License valid\",\r\n}\r\n";
+        return "RecruitMateAuth = {\r\n    valid = true,\r\n    updaterRunning = "+(updaterRunning?"true":"false")+",\r\n    serverTime = "+currentServerTime+",\r\n    heartbeatSeq = "+currentHeartbeatSeq+",\r\n    heartbeatExpiresAt = "+currentHeartbeatExpiresAt+",\r\n    cdkey = \""+LuaEscape(key)+"\",\r\n    machineId = \""+LuaEscape(mid)+"\",\r\n    sessionId = \""+LuaEscape(currentSessionId)+"\",\r\n    expiresAt = "+exp+",\r\n    sessionExpiresAt = "+sessionExp+",\r\n    authSignature = \""+LuaEscape(currentAuthSignature)+"\",\r\n    message = \"License valid\",\r\n}\r\n";
     }
-    string Q(string s){return (s ?? "").Replace("\\","\\\\").Replace("\"","\\\"");}
-    string Fmt(long t){return DateTimeOffset.FromUnixTimeSeconds(t).LocalDateTime.ToString("yyyy-MM-dd HH:mm");}
+    string LuaEscape(string s){return (s ?? "").Replace("\\","\\\\").Replace("\"","\\\"");}
+    string FormatTime(long t){return DateTimeOffset.FromUnixTimeSeconds(t).LocalDateTime.ToString("yyyy-MM-dd HH:mm");}
     string MachineId()
     {
         string raw=Environment.MachineName+"|"+Environment.UserName+"|"+Wmi("Win32_Processor","ProcessorId")+"|"+Wmi("Win32_BaseBoard","SerialNumber");
