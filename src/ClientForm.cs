@@ -62,10 +62,8 @@ public class ClientForm : Form
         Width=560;Height=330;StartPosition=FormStartPosition.CenterScreen;FormBorderStyle=FormBorderStyle.FixedDialog;MaximizeBox=false;
         AutoScaleMode = AutoScaleMode.Font;
         Font = new Font("Microsoft YaHei UI", 9F);
-        Text = "招募合集插件 - 授权客户端";
         Opacity=0;ShowInTaskbar=false;Icon=AppIcon();FormClosing+=OnClosing;
-        EventHandler shown=delegate{if(!startupFlowStarted){BeginInvoke((Action)StartupLoginFlow);}};
-        this.Shown+=shown;
+        Shown+=delegate{if(!startupFlowStarted){BeginInvoke((Action)StartupLoginFlow);}};
         heartbeatTimer.Interval=HeartbeatIntervalMs;
         heartbeatTimer.Tick+=delegate{HeartbeatTick();};
         BuildPanel();
@@ -76,7 +74,6 @@ public class ClientForm : Form
     {
         titleLabel.Text = "招募合集插件控制台";
         titleLabel.Font = new Font(Font.FontFamily, 14F, FontStyle.Bold);
-        titleLabel.Text = "招募合集插件控制台";
         titleLabel.Left=18;titleLabel.Top=18;titleLabel.Width=500;titleLabel.Height=30;
         infoLabel.Left=20;infoLabel.Top=60;infoLabel.Width=500;infoLabel.Height=128;
         statusLabel.Left=20;statusLabel.Top=194;statusLabel.Width=500;statusLabel.Height=24;statusLabel.ForeColor=Color.DarkGoldenrod;
@@ -156,9 +153,8 @@ public class ClientForm : Form
     }
     void BuildTray()
     {
-        tray.Icon=AppIcon();tray.Visible=true;tray.Text="招募合集插件";tray.Text = "招募合集插件";
+        tray.Icon=AppIcon();tray.Visible=true;tray.Text="招募合集插件";
         tray.DoubleClick+=delegate{if(verified) ShowPanel();};
-        tray.Text = "招募合集插件";
         trayInfo.Enabled=false;
         trayMenu.Items.Add(trayInfo);
         trayMenu.Items.Add("显示面板",null,delegate{if(verified) ShowPanel();});
@@ -235,7 +231,7 @@ public class ClientForm : Form
         using(Button cancel=new Button())
         using(Label l=new Label())
         {
-            f.Text="输入 CDKEY";f.Width=430;f.Height=155;f.FormBorderStyle=FormBorderStyle.FixedDialog;f.MaximizeBox=false;f.MinimizeBox=false;f.StartPosition=FormStartPosition.CenterScreen;
+            f.Width=430;f.Height=155;f.FormBorderStyle=FormBorderStyle.FixedDialog;f.MaximizeBox=false;f.MinimizeBox=false;f.StartPosition=FormStartPosition.CenterScreen;
             f.Text = "招募合集插件登录";
             f.Icon=AppIcon();
             l.Text="请输入 CDKEY：";l.Left=16;l.Top=16;l.Width=360;
@@ -455,8 +451,7 @@ public class ClientForm : Form
             if(String.IsNullOrEmpty(clientVersion)) return false;
             if(!force && CompareVersion(ClientVersion,clientVersion)>=0) return false;
             string message="检测到客户端新版本："+clientVersion+"\r\n当前版本："+ClientVersion+"\r\n\r\n点击“确定”后，当前客户端会关闭，并自动打开新版客户端。";
-            DialogResult rr=MessageBox.Show(message,"客户端热更新",MessageBoxButtons.OKCancel,MessageBoxIcon.Information);
-            if(rr!=DialogResult.OK)
+            if(MessageBox.Show(message,"客户端热更新",MessageBoxButtons.OKCancel,MessageBoxIcon.Information)!=DialogResult.OK)
             {
                 if(force)
                 {
